@@ -184,26 +184,17 @@ namespace DiningManagerSkUpdater.Tests
             Assert.Contains("Error ocurred in patch downloading...", await output);
         }
 
-        [Fact]
-        public void RestartEndsProgramAndStartsItWithSkipUpdate()
+        [Theory]
+        [InlineData("restart", "skipupdate")]
+        [InlineData("patchUpdater", "patchUpdater")]
+        public void RestartAndPatchUpdaterEndProgramAndStartIt(string job, string startedWith)
         {
             var old = StartStandIn();
 
-            Assert.Equal(0, RunUpdater("restart"));
+            Assert.Equal(0, RunUpdater(job));
 
             Assert.True(old.HasExited);
-            Assert.Equal("skipupdate", Assert.Single(StandIns()).Value);
-        }
-
-        [Fact]
-        public void PatchUpdaterStartsProgramWithPatchUpdater()
-        {
-            var old = StartStandIn();
-
-            Assert.Equal(0, RunUpdater("patchUpdater"));
-
-            Assert.True(old.HasExited);
-            Assert.Equal("patchUpdater", Assert.Single(StandIns()).Value);
+            Assert.Equal(startedWith, Assert.Single(StandIns()).Value);
         }
     }
 }
