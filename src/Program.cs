@@ -9,6 +9,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
 using System.Reflection;
+using System.Threading.Tasks;
 
 using System.Windows.Forms;
 
@@ -131,7 +132,7 @@ namespace DiningManagerSkUpdater
                         {
                             maruDirRoot += Path.DirectorySeparatorChar;
                         }
-                        ZipArchive archive = ZipFile.OpenRead(patchFileFullPath);
+                        using (ZipArchive archive = ZipFile.OpenRead(patchFileFullPath))
                         foreach (ZipArchiveEntry file in archive.Entries)
                         {
                             string completeFileName = Path.GetFullPath(Path.Combine(maruDirRoot, file.FullName));
@@ -149,6 +150,7 @@ namespace DiningManagerSkUpdater
                             }
                             else
                             {
+                                Directory.CreateDirectory(Path.GetDirectoryName(completeFileName));
                                 file.ExtractToFile(completeFileName, true);
                             }
                         }
@@ -161,7 +163,7 @@ namespace DiningManagerSkUpdater
 
                         StartDiningManagerSk();
                         Environment.Exit(0);
-                    });
+                    }).Unwrap().GetAwaiter().GetResult();
                 }
                 catch (Exception ex2)
                 {
@@ -194,7 +196,8 @@ namespace DiningManagerSkUpdater
         private static void StartDiningManagerSk()
         {
             RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY);
-            object installedValue = key.GetValue("Installed");
+            object installedValue = key?.GetValue("Installed");
+            key?.Close();
             if (installedValue != null)
             {
                 String installedExe = ((String)installedValue).Replace("\"", "");
@@ -210,7 +213,8 @@ namespace DiningManagerSkUpdater
         private static void StartDiningManagerSkByAdmin()
         {
             RegistryKey key = Registry.LocalMachine.OpenSubKey(REG_KEY);
-            object installedValue = key.GetValue("Installed");
+            object installedValue = key?.GetValue("Installed");
+            key?.Close();
             if (installedValue != null)
             {
                 String installedExe = ((String)installedValue).Replace("\"", "");

@@ -42,6 +42,7 @@ namespace DiningManagerSkUpdater.Tests
                     writer.Write("new");
                 }
                 zip.CreateEntry("sub/");
+                zip.CreateEntry("lib/b.txt");
                 zip.CreateEntry("../outside.txt");
             }
 
@@ -154,6 +155,7 @@ namespace DiningManagerSkUpdater.Tests
 
             Assert.Equal("new", File.ReadAllText(Path.Combine(App, "a.txt")));
             Assert.True(Directory.Exists(Path.Combine(App, "sub")));
+            Assert.True(File.Exists(Path.Combine(App, "lib", "b.txt")));
             Assert.False(File.Exists(Path.Combine(dir, "outside.txt")));
             Assert.Equal("1.1.0", XDocument.Load(RegFile).Descendants("value").Single(v => (string?)v.Attribute("name") == "Version").Value);
             Assert.True(old.HasExited);
@@ -161,7 +163,7 @@ namespace DiningManagerSkUpdater.Tests
         }
 
         [Fact]
-        public async Task UpdateStopsWhenNotInstalledLatestOrMissing()
+        public async Task UpdateStopsWhenNotInstalledLatestMalformedOrMissing()
         {
             File.WriteAllText(Path.Combine(Dist, "version.txt"), "1.1.0");
             WriteRegistry(false);
@@ -173,6 +175,10 @@ namespace DiningManagerSkUpdater.Tests
             Assert.Equal(0, RunUpdater());
             Assert.Contains("Version is lastest", await output);
             Assert.False(File.Exists(Path.Combine(App, "a.txt")));
+
+            File.WriteAllText(Path.Combine(Dist, "version.txt"), "");
+            Assert.NotEqual(0, RunUpdater());
+            Assert.Contains("Error ocurred in installing", await output);
 
             File.Delete(Path.Combine(Dist, "version.txt"));
             Assert.NotEqual(0, RunUpdater());
