@@ -203,8 +203,7 @@ namespace DiningManagerSkUpdater
                 String installedExe = ((String)installedValue).Replace("\"", "");
 
                 Process process = new Process();
-                string dfd = installedExe;
-                process.StartInfo.FileName = dfd;
+                process.StartInfo.FileName = installedExe;
                 process.StartInfo.Arguments = "skipupdate";
                 process.Start();
             }
@@ -240,8 +239,7 @@ namespace DiningManagerSkUpdater
                 try
                 {
                     Process process = new Process();
-                    string dfd = @"taskkill";
-                    process.StartInfo.FileName = dfd;
+                    process.StartInfo.FileName = @"taskkill";
                     process.StartInfo.Arguments = @"/F /IM DiningManagerSk.exe";
                     process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     process.Start();
